@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 
 using HPServiceCommunicator;
-using HPServiceCommunicator.EventingPacket;
+using static HPServiceCommunicator.EventingPacket;
 using System.Diagnostics;
 
 namespace CyvoNex

@@ -1,6 +1,5 @@
 using System;
 using System.ServiceProcess;
-using HPDiscAPI;
 using System.Text;
 using Microsoft.Win32;
 using System.Runtime.Remoting;

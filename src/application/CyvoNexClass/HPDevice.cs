@@ -21,7 +21,7 @@ using Microsoft.Win32;
 
 namespace CyvoNex
 {
-    public abstract class HPDevice : MarshalByRefObject, IHPDevice
+    public abstract partial class HPDevice : MarshalByRefObject, IHPDevice
     {
         public enum AdapterType
         {

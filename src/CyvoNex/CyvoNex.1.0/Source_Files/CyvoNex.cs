@@ -16,7 +16,7 @@ namespace CyvoNex
     using System.Threading;
     using Microsoft.Win32;
     using Com.HP.App.HPTools;
-    using Com.HP.App.HPTools.HPDebug;
+    using Com.HP.App.HPTools.HPDebug; using HPDebug = Com.HP.App.HPTools.HPDebug;
 
     /// <summary>
     /// Windows service that tracks laserJet printers and serves client requests.
@@ -2004,7 +2004,7 @@ namespace CyvoNex
                         DebugLevels.DEBUG_SERVICE_CHANNELACTIVATION);
 
                     // Register the channel
-                    ChannelServices.RegisterChannel(ipc, true);
+                    ChannelServices.RegisterChannel(ipc, Type.GetType("Mono.Runtime") == null);
 
                     DebugOutput.WriteLine("Service: ActivateChannel - Channel was registered successfully",
                         DebugLevels.DEBUG_SERVICE_CHANNELACTIVATION);

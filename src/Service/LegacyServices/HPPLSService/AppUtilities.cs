@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using Com.HP.App.HPTools.Logger;
-using Com.HP.App.HPTools.HPDebug;
+using Com.HP.App.HPTools.HPDebug; using HPDebug = Com.HP.App.HPTools.HPDebug;
 using Com.HP.App.HPTools;
 using System.Xml.Serialization;
 using System.Collections.Generic;
@@ -81,11 +80,11 @@ namespace CyvoNex
 
                 if(portName == null)
                 {
-                    filename.Append("\\CyvoNex_Storage.bin");
+                    filename.Append(Path.DirectorySeparatorChar + "CyvoNex_Storage.bin");
                 }
                 else
                 {
-                    filename.Append("\\CyvoNex_" + portName.Replace('.','_') + "_Storage.bin");
+                    filename.Append(Path.DirectorySeparatorChar + "CyvoNex_" + portName.Replace('.','_') + "_Storage.bin");
                 }
 
                 if(System.IO.File.Exists(filename.ToString()))
@@ -138,11 +137,11 @@ namespace CyvoNex
      
                 if(portName == null)
                 {
-                    filename.Append("\\CyvoNex_Storage.bin");
+                    filename.Append(Path.DirectorySeparatorChar + "CyvoNex_Storage.bin");
                 }
                 else
                 {
-                    filename.Append("\\CyvoNex_" + portName.Replace('.','_') + "_Storage.bin");
+                    filename.Append(Path.DirectorySeparatorChar + "CyvoNex_" + portName.Replace('.','_') + "_Storage.bin");
                 }
 
                 OSUtils.SetEveryoneFullAccessFileSecurity(filename.ToString());
@@ -257,26 +256,26 @@ namespace CyvoNex
                 appName = string.Empty;
             }
 
-            string baseFolderPath = @"\MellaDor";
+            string baseFolderPath = Path.DirectorySeparatorChar + "MellaDor";
             buffer.Append(baseFolderPath);
 
             //There is no directory for the base folder
             if(!Directory.Exists(buffer.ToString()))
             {
-                buffer.Append(@"\").Append(appName).Append(@"\").Append("Settings");
+                buffer.Append(Path.DirectorySeparatorChar).Append(appName).Append(Path.DirectorySeparatorChar).Append("Settings");
 
                 OSUtils.SetEveryoneFullAccessDirectorySecurity(buffer.ToString());
             }
             else
             {
-                buffer.Append(@"\").Append(appName);
+                buffer.Append(Path.DirectorySeparatorChar).Append(appName);
 
                 if(!Directory.Exists(buffer.ToString()))
                 {
                     OSUtils.SetEveryoneFullAccessDirectorySecurity(buffer.ToString());
                 }
 
-                buffer.Append(@"\").Append("Settings");
+                buffer.Append(Path.DirectorySeparatorChar).Append("Settings");
 
                 if(!Directory.Exists(buffer.ToString()))
                 {

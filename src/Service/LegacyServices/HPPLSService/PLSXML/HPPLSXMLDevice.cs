@@ -1,16 +1,9 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
-using Com.HP.App.HPTools.HPDebug;
+using Com.HP.App.HPTools.HPDebug; using HPDebug = Com.HP.App.HPTools.HPDebug;
 using Com.HP.App.HPTools.OSUtils;
 using Com.HP.App.HPToolkit.HPStreams;
-using Com.HP.App.HPToolkit.HPDevices;
-using Com.HP.App.HPToolkit.PJLinkStream;
-using Com.HP.App.HPToolkit.HPDeviceIO;
-using Com.HP.App.HPTools.AsyncTimer;
-using Com.HP.App.HPTools.AsyncListener;
-using Com.HP.App.HPTools.AsyncListener.SNMPListener;
-using Com.HP.App.HPTools.AsyncListener.HPPortListener;
 using System.Xml;
 using System.Text;
 using System.IO;
@@ -99,7 +92,7 @@ namespace CyvoNex
 
             HPServiceCommunicator.DeviceResponse documentResponse = GetRequest(new HPServiceCommunicator.DeviceRequest("/hp/device/product_information.xml", null, null));
 
-            if ((documentResponse != null) && (documentResponse.ResponseCode != 904) && (documentResponse.ResponseBuffer != null) && (documentResponse.ResponseBuffer.Length > 0))
+            if ((documentResponse != null) && ((int)documentResponse.ResponseCode != 904) && (documentResponse.ResponseBuffer != null) && (documentResponse.ResponseBuffer.Length > 0))
             {
                 try
                 {
@@ -184,7 +177,7 @@ namespace CyvoNex
 
             HPServiceCommunicator.DeviceResponse documentResponse = GetRequest(new HPServiceCommunicator.DeviceRequest("/hp/device/product_information.xml", null, null));
 
-            if ((documentResponse != null) && (documentResponse.ResponseCode != 904) && (documentResponse.ResponseBuffer != null) && (documentResponse.ResponseBuffer.Length > 0))
+            if ((documentResponse != null) && ((int)documentResponse.ResponseCode != 904) && (documentResponse.ResponseBuffer != null) && (documentResponse.ResponseBuffer.Length > 0))
             {
                 try
                 {
@@ -291,7 +284,7 @@ namespace CyvoNex
         {
             HPServiceCommunicator.DeviceResponse documentResponse = GetRequest(new HPServiceCommunicator.DeviceRequest("/hp/device/product_information.xml", null, null));
 
-            if ((documentResponse != null) && (documentResponse.ResponseCode != 904) && (documentResponse.ResponseBuffer != null) && (documentResponse.ResponseBuffer.Length > 0))
+            if ((documentResponse != null) && ((int)documentResponse.ResponseCode != 904) && (documentResponse.ResponseBuffer != null) && (documentResponse.ResponseBuffer.Length > 0))
             {
                 return true;
             }
@@ -312,7 +305,7 @@ namespace CyvoNex
 
             bool fireEvent = false;
 
-            if ((documentResponse != null) && (documentResponse.ResponseCode != 904) && (documentResponse.ResponseBuffer != null) && (documentResponse.ResponseBuffer.Length > 0))
+            if ((documentResponse != null) && ((int)documentResponse.ResponseCode != 904) && (documentResponse.ResponseBuffer != null) && (documentResponse.ResponseBuffer.Length > 0))
             {
                 try
                 {

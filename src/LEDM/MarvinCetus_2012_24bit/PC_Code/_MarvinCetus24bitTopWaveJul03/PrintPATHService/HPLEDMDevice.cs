@@ -9,7 +9,6 @@ using System.IO;
 using System.Xml.Serialization;
 using System.Net;
 using System.Net.Sockets;
-using HPHTTPProxy;
 using HPDebug = Com.HP.App.HPTools.HPDebug;
 using Com.HP.App.HPTools.HPDebug;
 using Com.HP.HPXML.DD;

@@ -1,0 +1,125 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Microsoft.Win32;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CyvoNex.Tests
+{
+    /// <summary>
+    /// The test run's own registry, folders, settings and log.
+    /// </summary>
+    public static class TestEnvironment
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "cyvonex-tests-" + Guid.NewGuid().ToString("N"));
+        private static readonly StringWriter _log = new StringWriter();
+        private static int _channels;
+
+        static TestEnvironment()
+        {
+            Directory.CreateDirectory(Root);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+            Console.SetOut(TextWriter.Synchronized(_log));
+        }
+
+        public static string ProgramFolder
+        {
+            get { return Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location); }
+        }
+
+        public static string NewFolder()
+        {
+            string folder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>The log written so far, and a mark to read what follows.</summary>
+        public static string Log
+        {
+            get { lock (_log) { return _log.ToString(); } }
+        }
+
+        /// <summary>
+        /// Writes a settings file of the test's own (the shipped one with the given lines changed);
+        /// returns a program path in that folder, as the service's first argument.
+        /// </summary>
+        public static string WriteSettings(string folder, params string[] lines)
+        {
+            string[] shipped = File.ReadAllLines(Path.Combine(ProgramFolder, "CyvoNex.settings"));
+            int channel = Interlocked.Increment(ref _channels);
+            string[] own = new[] {
+                "ChannelName string CyvoNexTest" + channel,
+                "ChannelURI string CyvoNexTestChannel" + channel + "_" + Guid.NewGuid().ToString("N").Substring(0, 8),
+                "AppName string CyvoNexTests",
+                "DebugLevel int 5",
+                "DefaultsDirectory string " + Path.Combine(ProgramFolder, "Defaults"),
+                "ProductsDirectory string " + Path.Combine(ProgramFolder, "Products") }.Concat(lines).ToArray();
+            var keys = own.Select(l => l.Split(' ')[0]).ToList();
+            File.WriteAllLines(Path.Combine(folder, "CyvoNex.settings"),
+                shipped.Where(l => !keys.Contains(l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault())).Concat(own));
+            return Path.Combine(folder, "CyvoNex.exe");
+        }
+
+        /// <summary>Waits until the condition holds or the time is up.</summary>
+        public static bool WaitFor(Func<bool> condition, int milliseconds = 10000)
+        {
+            DateTime until = DateTime.Now.AddMilliseconds(milliseconds);
+            while (!condition())
+            {
+                if (DateTime.Now > until)
+                {
+                    return false;
+                }
+                Thread.Sleep(50);
+            }
+            return true;
+        }
+
+        /// <summary>Installs a printer the way the spooler keeps it, with a Standard TCP/IP port.</summary>
+        public static void InstallPrinter(string name, string driver, string port, string address = null, string mac = null)
+        {
+            using (RegistryKey printer = Registry.LocalMachine.CreateSubKey(PrinterEnumeration.PrintersKey + @"\" + name))
+            {
+                printer.SetValue("Name", name);
+                printer.SetValue("Printer Driver", driver);
+                printer.SetValue("Port", port);
+                printer.SetValue("Attributes", 64);
+            }
+            if (address != null)
+            {
+                using (RegistryKey tcpPort = Registry.LocalMachine.CreateSubKey(PrinterEnumeration.TcpPortsKey + @"\" + port))
+                {
+                    tcpPort.SetValue("HostName", "printer-" + address);
+                    tcpPort.SetValue("IPAddress", address);
+                    tcpPort.SetValue("PortNumber", 9100);
+                    tcpPort.SetValue("HWAddress", mac ?? string.Empty);
+                }
+            }
+        }
+
+        public static void RemovePrinters()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(PrinterEnumeration.PrintersKey, false);
+        }
+    }
+
+    /// <summary>
+    /// The real service object, started and stopped as the service host does.
+    /// </summary>
+    public class TestService : global::CyvoNex.CyvoNex
+    {
+        public void Start(params string[] args)
+        {
+            OnStart(args);
+        }
+
+        public void Halt()
+        {
+            OnStop();
+        }
+    }
+}
