@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Reflection;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -54,6 +56,7 @@ namespace CyvoNex.Tests
             string[] own = new[] {
                 "ChannelName string CyvoNexTest" + channel,
                 "ChannelURI string CyvoNexTestChannel" + channel + "_" + Guid.NewGuid().ToString("N").Substring(0, 8),
+                "ObjectURI string CyvoNexTest" + channel + ".rem",
                 "AppName string CyvoNexTests",
                 "DebugLevel int 5",
                 "DefaultsDirectory string " + Path.Combine(ProgramFolder, "Defaults"),
@@ -101,6 +104,20 @@ namespace CyvoNex.Tests
             }
         }
 
+        /// <summary>Writes a products folder of the test's own: one DriverList.xml per model.</summary>
+        public static string WriteProducts(string folder, params string[] models)
+        {
+            foreach (string model in models)
+            {
+                // "name inherits driver"
+                string[] parts = model.Split(new[] { ' ' }, 3);
+                Directory.CreateDirectory(Path.Combine(folder, parts[0]));
+                File.WriteAllText(Path.Combine(folder, parts[0], "DriverList.xml"),
+                    "<DriverList><Model name=\"" + parts[0] + "\" inherits=\"" + parts[1] + "\"><Driver>" + parts[2] + "</Driver></Model></DriverList>");
+            }
+            return folder;
+        }
+
         public static void RemovePrinters()
         {
             Registry.LocalMachine.DeleteSubKeyTree(PrinterEnumeration.PrintersKey, false);
@@ -120,6 +137,33 @@ namespace CyvoNex.Tests
         public void Halt()
         {
             OnStop();
+        }
+
+        /// <summary>The tracked devices, by GUID.</summary>
+        public Hashtable Devices
+        {
+            get { return (Hashtable)Member("SyncdDevices").GetValue(this); }
+        }
+
+        public IHPDevice Device(string printerName)
+        {
+            return Devices.Values.Cast<IHPDevice>().SingleOrDefault(d => d.PrinterName == printerName);
+        }
+
+        /// <summary>Runs the enumeration now, as its timer does.</summary>
+        public void Enumerate()
+        {
+            Call("DeviceEnumeration");
+        }
+
+        public void Call(string method, params object[] args)
+        {
+            typeof(global::CyvoNex.CyvoNex).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, args);
+        }
+
+        private static FieldInfo Member(string name)
+        {
+            return typeof(global::CyvoNex.CyvoNex).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
         }
     }
 }

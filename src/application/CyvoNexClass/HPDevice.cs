@@ -584,7 +584,7 @@ namespace CyvoNex
                 int lengthOfSubString = Request.RequestUri.Length - lastIndexOf;
                 string FileFromUri = Request.RequestUri.Substring(lastIndexOf, lengthOfSubString);
 
-                string file = this.EmulationFolderLocation + "\\" + FileFromUri;
+                string file = this.EmulationFolderLocation + Path.DirectorySeparatorChar + FileFromUri;
 
                 DebugOutput.WriteLine("HPDevice: GetRequest -- Request File is:{0}", 3, file);
 
@@ -685,7 +685,7 @@ namespace CyvoNex
                     int lengthOfSubString = Request.RequestUri.Length - lastIndexOf;
                     string FileFromUri = Request.RequestUri.Substring(lastIndexOf, lengthOfSubString);
 
-                    string file = this.EmulationFolderLocation + "\\" + FileFromUri;
+                    string file = this.EmulationFolderLocation + Path.DirectorySeparatorChar + FileFromUri;
 
                     DebugOutput.WriteLine("HPDevice: MultipleGetRequest -- Request File is:{0}", 3, file);
 

@@ -745,7 +745,7 @@ namespace CyvoNex
                         DebugLevels.DEBUG_SERVICE_DETERMINEEMUL);
 
                     //Verify hp directory for existance
-                    string emulLocationPath = basePath + "\\hp";
+                    string emulLocationPath = basePath + Path.DirectorySeparatorChar + "hp";
                     DirectoryInfo emulationDir = new DirectoryInfo(emulLocationPath);
 
                     if (emulationDir.Exists)
@@ -911,14 +911,14 @@ namespace CyvoNex
                                 if (ledmDriverFound != null)
                                 {
                                     //Does not import into local scope
-                                    string rootDir = _productsDirectory + @"\" + ledmDriverFound.name;
+                                    string rootDir = _productsDirectory + Path.DirectorySeparatorChar + ledmDriverFound.name;
                                     emulationDir = LocateEmulationFiles(rootDir);
                                 }
 
                                 if (legacyDriverFound != null)
                                 {
                                     //Does not import into local scope
-                                    string rootDir = _legacyProductsDirectory + @"\" + legacyDriverFound.name;
+                                    string rootDir = _legacyProductsDirectory + Path.DirectorySeparatorChar + legacyDriverFound.name;
                                     emulationDir = LocateEmulationFiles(rootDir);
                                 }
 

@@ -15,7 +15,7 @@ namespace CyvoNex
         protected string _xmlFileName;
         protected NameValueCollection _inheritedModels;
         
-        protected readonly string DriverListFile = "\\DriverList.xml";
+        protected readonly string DriverListFile = Path.DirectorySeparatorChar + "DriverList.xml";
 
         /// constructor - create empty collections with default settings
         public ModelFinder() 
