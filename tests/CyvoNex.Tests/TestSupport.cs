@@ -118,6 +118,19 @@ namespace CyvoNex.Tests
             return folder;
         }
 
+        /// <summary>A network printer as the enumeration gives it.</summary>
+        public static PRINTER_INFO Printer(string address, string port = null, string mac = null)
+        {
+            PRINTER_INFO info = new PRINTER_INFO();
+            info.szPrinterName = "Printer " + address;
+            info.szDriverName = "Test Driver";
+            info.szPortName = port ?? "IP_" + address + "_" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            info.szHostName = "localhost";
+            info.MacAddress = mac;
+            info.AddressList = address == null ? null : new[] { address };
+            return info;
+        }
+
         public static void RemovePrinters()
         {
             Registry.LocalMachine.DeleteSubKeyTree(PrinterEnumeration.PrintersKey, false);
