@@ -22,6 +22,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
+using Mono.Unix;
+using Mono.Unix.Native;
 
 namespace PrinterStandIn
 {
@@ -84,10 +86,8 @@ namespace PrinterStandIn
             Console.WriteLine("PrinterStandIn: {0} ({1}) on {2}:{3}, port {4}", printer["Name"], printer["Driver"],
                 _address, ((IPEndPoint)http.LocalEndpoint).Port, port);
 
-            ManualResetEvent stop = new ManualResetEvent(false);
-            Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => stop.Set();
-            stop.WaitOne();
+            // Runs until SIGINT (Ctrl-C) or SIGTERM
+            UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) });
 
             Uninstall(printer, port, usbPort == null);
             Console.WriteLine("PrinterStandIn: {0} removed", printer["Name"]);
@@ -254,15 +254,18 @@ namespace PrinterStandIn
             return File.Exists(file) ? File.ReadAllText(file) : null;
         }
 
+        // Each subscription as it was posted, with its SubscriptionId
         static string SubscriptionList(string[] locations)
         {
-            StringBuilder list = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<ev:EventSubscriptionList xmlns:ev=\"http://www.hp.com/schemas/imaging/con/ledm/events/2007/09/16\">\n");
+            StringBuilder list = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<EventSubscriptionList>\n");
             foreach (string location in locations)
             {
-                list.AppendFormat("  <ev:EventSubscription><ev:SubscriptionId>{0}</ev:SubscriptionId><ev:SubscriptionURI>{1}</ev:SubscriptionURI></ev:EventSubscription>\n",
-                    location.Substring(location.LastIndexOf('/') + 1), location);
+                string body = _subscriptions[location];
+                body = body.Substring(body.IndexOf("<EventSubscription>"));
+                list.Append(body.Replace("<EventSubscription>", "<EventSubscription><SubscriptionId>" +
+                    location.Substring(location.LastIndexOf('/') + 1) + "</SubscriptionId>")).Append('\n');
             }
-            return list.Append("</ev:EventSubscriptionList>\n").ToString();
+            return list.Append("</EventSubscriptionList>\n").ToString();
         }
 
         static void Respond(Stream stream, string status, string body, string headers)

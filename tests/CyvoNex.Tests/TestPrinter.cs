@@ -46,6 +46,17 @@ namespace CyvoNex.Tests
             };
         }
 
+        /// <summary>The documents of a printer stand-in example folder, by file name, with its address replaced.</summary>
+        public static Dictionary<string, string> Example(string name, string address)
+        {
+            Dictionary<string, string> documents = new Dictionary<string, string>();
+            foreach (string file in Directory.GetFiles(Path.Combine(TestEnvironment.ProgramFolder, "examples", name)))
+            {
+                documents[Path.GetFileName(file)] = File.ReadAllText(file).Replace("127.0.0.11", address);
+            }
+            return documents;
+        }
+
         public static string Ok(string body, string status = "200 OK", string headers = "")
         {
             return status + "\r\n" + headers + "Content-Length: " + Encoding.UTF8.GetByteCount(body) + "\r\n\r\n" + body;

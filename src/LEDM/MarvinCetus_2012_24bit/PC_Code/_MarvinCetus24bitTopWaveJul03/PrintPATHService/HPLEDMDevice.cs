@@ -271,7 +271,7 @@ namespace CyvoNex
                         macAddress = UpdateMACandIPAddrFromIOConfig();
                         HPDebug.DebugOutput.WriteLine("HPLEDMDevice: MACPing(" + PortName + ") - " + "IsIoConfigDynTreeSupported()= TRUE and RV=" + ((String.IsNullOrEmpty(macAddress) == false) ? macAddress : String.Empty), DebugLevels.LedmDevCommonFiles);
                     }
-                    else
+                    else if (hasToUseIoConfigTree)
                     {
                         macAddress = String.Empty;
                     }
@@ -491,7 +491,7 @@ namespace CyvoNex
                               {
                                   RenewedIPValueType = RenewedIPType.IPV6;
                               }
-                              else if (RenewedIPValueType == RenewedIPType.AllJoynIPMessageActionDone)
+                              else if (RenewedIPValueType == RenewedIPType.AllJoynIPMessageActionDone || RenewedIPValueType == RenewedIPType.IPV4)
                               {
                                   RenewedIPValueType = RenewedIPType.IPV4andIPV6;
                               }
@@ -664,7 +664,7 @@ namespace CyvoNex
                                                       {
                                                           RenewedIPValueType = RenewedIPType.IPV6;
                                                       }
-                                                      else if (RenewedIPValueType == RenewedIPType.AllJoynIPMessageActionDone)
+                                                      else if (RenewedIPValueType == RenewedIPType.AllJoynIPMessageActionDone || RenewedIPValueType == RenewedIPType.IPV4)
                                                       {
                                                           RenewedIPValueType = RenewedIPType.IPV4andIPV6;
                                                       }
@@ -716,7 +716,7 @@ namespace CyvoNex
                                                       {
                                                           RenewedIPValueType = RenewedIPType.IPV6;
                                                       }
-                                                      else if (RenewedIPValueType == RenewedIPType.AllJoynIPMessageActionDone)
+                                                      else if (RenewedIPValueType == RenewedIPType.AllJoynIPMessageActionDone || RenewedIPValueType == RenewedIPType.IPV4)
                                                       {
                                                           RenewedIPValueType = RenewedIPType.IPV4andIPV6;
                                                       }
@@ -892,7 +892,7 @@ namespace CyvoNex
             string storedAgingStamp = GetPersistedAgingStamp();
 
             // this first branch is to handle the very first time we see an event since 
-            if (storedAgingStamp != null)
+            if (!string.IsNullOrEmpty(storedAgingStamp))
             {
               string[] compAgingStampArray = storedAgingStamp.Split('-');
               int compAgingStampValue = int.Parse(compAgingStampArray[0]);
