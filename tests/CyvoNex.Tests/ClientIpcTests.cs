@@ -28,6 +28,11 @@ namespace CyvoNex.Tests
         public readonly InitializationMessage Service;
 
         public TestClient(string channelUri, string objectUri)
+            : this((InitializationMessage)Activator.GetObject(typeof(InitializationMessage), "ipc://" + channelUri + "/" + objectUri))
+        {
+        }
+
+        public TestClient(InitializationMessage service)
         {
             if (_channel == null)
             {
@@ -42,7 +47,7 @@ namespace CyvoNex.Tests
             callBack.Notified += (call, args) => { lock (Calls) { Calls.Add(call); Arguments.Add(args); } };
             RemotingServices.Marshal(callBack, "Client" + Guid + ".rem");
             Url = _channel.GetUrlsForUri("Client" + Guid + ".rem")[0];
-            Service = (InitializationMessage)Activator.GetObject(typeof(InitializationMessage), "ipc://" + channelUri + "/" + objectUri);
+            Service = service;
         }
 
         public bool Got(string call)

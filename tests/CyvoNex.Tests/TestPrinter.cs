@@ -151,3 +151,57 @@ namespace CyvoNex.Tests
         }
     }
 }
+
+namespace CyvoNex.Tests
+{
+    /// <summary>
+    /// The printer stand-in program, run on a copy of one of its example folders at a loopback address.
+    /// </summary>
+    public class StandIn : IDisposable
+    {
+        private readonly System.Diagnostics.Process _process;
+        public readonly string Folder;
+        public readonly List<string> Output = new List<string>();
+
+        public StandIn(string example, string address, params string[] options)
+        {
+            Folder = TestEnvironment.NewFolder();
+            foreach (KeyValuePair<string, string> document in TestPrinter.Example(example, address))
+            {
+                // a printer name of its own: Mono's registry keeps the values of a key it has read
+                File.WriteAllText(Path.Combine(Folder, document.Key), document.Key == "printer.txt" ?
+                    document.Value.Replace("Printer\n", "Printer " + address + "\n") : document.Value);
+            }
+            System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("mono",
+                "\"" + Path.Combine(TestEnvironment.ProgramFolder, "PrinterStandIn.exe") + "\" \"" + Folder + "\" " + address + " " + string.Join(" ", options))
+                { UseShellExecute = false, RedirectStandardOutput = true };
+            _process = System.Diagnostics.Process.Start(start);
+            _process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (Output) { Output.Add(e.Data); } };
+            _process.BeginOutputReadLine();
+            if (!TestEnvironment.WaitFor(() => { lock (Output) { return Output.Count > 0; } }))
+            {
+                throw new InvalidOperationException("the printer stand-in did not start");
+            }
+        }
+
+        /// <summary>The lines the stand-in printed that hold the text.</summary>
+        public int Count(string text)
+        {
+            lock (Output)
+            {
+                return Output.FindAll(l => l.Contains(text)).Count;
+            }
+        }
+
+        public void Write(string document, string content)
+        {
+            File.WriteAllText(Path.Combine(Folder, document), content);
+        }
+
+        public void Dispose()
+        {
+            System.Diagnostics.Process.Start("kill", _process.Id.ToString()).WaitForExit();
+            _process.WaitForExit(10000);
+        }
+    }
+}

@@ -1526,7 +1526,7 @@ namespace CyvoNex
                         {
                             success = false;
                             //Let's go ahead and kick our method to do a nice unregistration
-                            Im_ClientUnregisterForEventsEvent(dev.DeviceGUID, "ANY", ref success);
+                            success = dev.UnregisterEventListener();
                         }
                     }
 
@@ -2538,7 +2538,7 @@ namespace CyvoNex
                             {
                                 // there are no clients registered for device events
                                 // so unregister from the device as well.
-                                Im_ClientUnregisterForEventsEvent(DeviceGUID, ClientGUID, ref Registered);
+                                _deviceRWL.ReleaseReaderLock(); Im_ClientUnregisterForEventsEvent(DeviceGUID, ClientGUID, ref Registered);
                             }
                         }
                     }

@@ -1,0 +1,163 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using HPServiceCommunicator;
+using Xunit;
+using EventTypes = HPServiceCommunicator.ServiceCommunicator.EventTypes;
+
+namespace CyvoNex.Tests
+{
+    public class EventTests
+    {
+        private static string EventTable(string agingStamp, string category = "DeviceAlertTableChanged")
+        {
+            return "<EventTable><Event><AgingStamp>" + agingStamp + "</AgingStamp><EventCategory>" + category + "</EventCategory>" +
+                "<Payload><ResourceURI>/DevMgmt/ProductStatusDyn.xml</ResourceURI><ResourceType>ledm:hpLedmProductStatusDyn</ResourceType></Payload></Event></EventTable>";
+        }
+
+        // An aging stamp newer than any this port has seen in earlier runs
+        private static int Stamp()
+        {
+            return (int)(DateTime.UtcNow - new DateTime(2020, 1, 1)).TotalSeconds;
+        }
+
+        private static TestService StartService(string address, out TestClient client, out IHPDevice device)
+        {
+            string channelUri = "CyvoNexEvents" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            TestService service = new TestService();
+            service.Start(TestEnvironment.WriteSettings(TestEnvironment.NewFolder(), "ChannelURI string " + channelUri, "ObjectURI string " + channelUri + ".rem"));
+            Assert.True(TestEnvironment.WaitFor(() => service.IsPipeActivated && service.Devices.Values.Cast<IHPDevice>().Any(d => d.Address == address)));
+            service.Call("DeviceDiscoveryNetworkTimer_Tick", new object[] { null });
+            Assert.True(TestEnvironment.WaitFor(() => service.Devices.Values.Cast<IHPDevice>().Any(d => d.Address == address && d.IsDeviceConnected)));
+            device = service.Devices.Values.Cast<IHPDevice>().Single(d => d.Address == address);
+            client = new TestClient(channelUri, channelUri + ".rem");
+            client.Service.OnFirstRegister(client.Guid, client.Url);
+            return service;
+        }
+
+        private static EventingPacket.SubPacket[] Kicks(TestClient client)
+        {
+            lock (client.Calls)
+            {
+                return client.Calls.Select((c, i) => c == "EventKick" ? (EventingPacket.SubPacket)client.Arguments[i][0] : null).Where(p => p != null).ToArray();
+            }
+        }
+
+        // Job 10: subscription, UDP kicks, EventKick to the clients registered for the type, unregistration
+        [Fact]
+        public void NetworkEventsReachTheRegisteredClients()
+        {
+            TestEnvironment.RemovePrinters();
+            int stamp = Stamp();
+            using (StandIn printer = new StandIn("ledm", "127.0.0.91"))
+            {
+                printer.Write("EventTable.xml", EventTable(stamp + "-1"));
+                TestClient client, other;
+                IHPDevice device;
+                TestService service = StartService("127.0.0.91", out client, out device);
+                try
+                {
+                    other = new TestClient(client.Service);
+                    other.Service.OnFirstRegister(other.Guid, other.Url);
+                    Assert.True(client.Service.RegisterForEvents(device.DeviceGUID, client.Guid, new[] { EventTypes.AlertTable }));
+                    Assert.True(other.Service.RegisterForEvents(device.DeviceGUID, other.Guid, new[] { EventTypes.Job }));
+
+                    Assert.Equal(1, printer.Count("POST /EventMgmt/SubscriptionList.xml"));
+                    string subscriptions = new WebClient().DownloadString("http://127.0.0.91:8080/EventMgmt/SubscriptionList.xml");
+                    Assert.Contains("<ProtocolType>WebPostRaw</ProtocolType>", subscriptions);
+                    Assert.Contains("<ClientPort>3911</ClientPort>", subscriptions);
+                    Assert.Contains("<RetryDuration>1800</RetryDuration>", subscriptions);
+                    Assert.Contains("<IpAddress>" + Dns.GetHostEntry(Dns.GetHostName()).AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)) + "</IpAddress>", subscriptions);
+
+                    printer.Write("EventTable.xml", EventTable(stamp + "-2"));
+                    Assert.True(TestEnvironment.WaitFor(() => Kicks(client).Any(k => k.AgingStamp == stamp + "-2")));
+                    EventingPacket.SubPacket kick = Kicks(client).Single(k => k.AgingStamp == stamp + "-2");
+                    Assert.Equal(device.DeviceGUID, kick.DeviceGuid);
+                    Assert.Equal(EventTypes.AlertTable, kick.EventType);
+                    Assert.True(device.CanReceiveKickEvents);
+
+                    int kicks = Kicks(client).Length;
+                    int reads = printer.Count("GET /EventMgmt/EventTable.xml");
+                    using (UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.91"), 0)))
+                    {
+                        udp.Send(new byte[] { 1 }, 1, new IPEndPoint(IPAddress.Loopback, 3911));
+                    }
+                    Assert.True(TestEnvironment.WaitFor(() => printer.Count("GET /EventMgmt/EventTable.xml") > reads));
+                    Thread.Sleep(500);
+                    Assert.Equal(kicks, Kicks(client).Length);
+                    Assert.Empty(Kicks(other));
+
+                    Assert.True(client.Service.UnregisterForEvents(device.DeviceGUID, client.Guid));
+                    Assert.Equal(0, printer.Count("DELETE"));
+                    other.Service.UpdateEventsForDevice(device.DeviceGUID, other.Guid, new[] { EventTypes.Job }, true);
+                    Assert.False(device.IsRegisteredForEvents);
+                    Assert.Equal(1, printer.Count("DELETE /EventMgmt/SubscriptionList.xml/1"));
+                    Assert.False(((UdpListener)UdpListener.Instance()).IsListening);
+                }
+                finally
+                {
+                    service.Halt();
+                }
+            }
+        }
+
+        // Job 11: a registered device that gets no kicks is polled by the event timer
+        [Fact]
+        public void RegisteredDeviceWithoutKicksIsPolled()
+        {
+            TestEnvironment.RemovePrinters();
+            int stamp = Stamp();
+            using (StandIn printer = new StandIn("ledm", "127.0.0.92"))
+            {
+                TestClient client;
+                IHPDevice device;
+                TestService service = StartService("127.0.0.92", out client, out device);
+                try
+                {
+                    Assert.True(client.Service.RegisterForEvents(device.DeviceGUID, client.Guid, new[] { EventTypes.AlertTable }));
+                    device.CanReceiveKickEvents = false;
+                    File.WriteAllText(Path.Combine(printer.Folder, "EventTable.xml"), EventTable(stamp + "-5"));
+                    File.SetLastWriteTimeUtc(Path.Combine(printer.Folder, "EventTable.xml"), DateTime.UtcNow);
+
+                    service.Call("DeviceEventTimer_Tick", new object[] { null });
+
+                    Assert.True(TestEnvironment.WaitFor(() => Kicks(client).Any(k => k.AgingStamp == stamp + "-5")));
+                }
+                finally
+                {
+                    service.Halt();
+                }
+            }
+        }
+
+        // IsAgingStampNew: which aging stamps are new for a port
+        [Fact]
+        public void AgingStampRules()
+        {
+            new Com.HP.App.HPTools.Preferences(Path.GetDirectoryName(TestEnvironment.WriteSettings(TestEnvironment.NewFolder())));
+            HPLEDMDevice device = new HPLEDMDevice(TestEnvironment.Printer("127.0.0.93"), "127.0.0.1", null, new Hashtable());
+            MethodInfo isNew = typeof(HPLEDMDevice).GetMethod("IsAgingStampNew", BindingFlags.NonPublic | BindingFlags.Instance);
+            Func<string, EventTypes, bool> check = (agingStamp, type) =>
+            {
+                EventingPacket packet = new EventingPacket(device.DeviceGUID, new List<EventingPacket.SubPacket> {
+                    new EventingPacket.SubPacket(type, agingStamp, "/url", "type", device.DeviceGUID) });
+                return (bool)isNew.Invoke(device, new object[] { packet, null });
+            };
+
+            Assert.True(check("10-1", EventTypes.AlertTable));
+            Assert.True(check("12-0", EventTypes.AlertTable));
+            Assert.True(check("12-1", EventTypes.AlertTable));
+            Assert.False(check("12-1", EventTypes.AlertTable));
+            Assert.True(check("3-0", EventTypes.AlertTable));
+            Assert.False(check("20-0", EventTypes.Job));
+            Assert.Equal("3-0", AppUtilities.GetPersistedValue(device.PortName, AdapterProperty.AgingStamp));
+        }
+    }
+}
