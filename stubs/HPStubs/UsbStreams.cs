@@ -2,7 +2,7 @@
 // device here, so each USB stream carries the device's HTTP exchange over a loopback
 // connection to the printer stand-in that plays that USB port. The stand-in says which
 // port it plays by writing a file named like the port into UsbPorts.Folder that holds
-// "address port" (see stubs/PrinterStandIn).
+// "address port interrupt-port" (see stubs/PrinterStandIn).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -25,7 +25,7 @@ namespace Com.HP.App.HPToolkit.HPStreams
             }
         }
 
-        /// <summary>Returns { address, port } for a port name; a "[guid]" suffix is ignored.</summary>
+        /// <summary>Returns { address, port, interrupt port } for a port name; a "[guid]" suffix is ignored.</summary>
         public static string[] Resolve(string portName)
         {
             int suffix = portName.IndexOf('[');
@@ -50,6 +50,22 @@ namespace Com.HP.App.HPToolkit.HPStreams
     {
         protected UsbStream(string[] target, int timeOut)
             : base(target[0], int.Parse(target[1]), timeOut)
+        {
+        }
+    }
+
+    /// <summary>
+    /// The interrupt channel of the device on a USB port: one byte per interrupt.
+    /// </summary>
+    public class UsbInterruptStream : TcpStream
+    {
+        public UsbInterruptStream(string portName, int timeOut)
+            : this(UsbPorts.Resolve(portName), timeOut)
+        {
+        }
+
+        private UsbInterruptStream(string[] target, int timeOut)
+            : base(target[0], int.Parse(target[2]), timeOut)
         {
         }
     }

@@ -64,6 +64,7 @@ namespace PrinterStandIn
             int httpPort = int.Parse(printer["HttpPort"]);
             TcpListener http = Listen(IPAddress.Parse(_address), usbPort != null ? 0 : httpPort);
             string port = usbPort ?? "IP_" + registryAddress;
+            string usbFile = null;
 
             if (usbPort != null)
             {
@@ -71,7 +72,8 @@ namespace PrinterStandIn
                 new Thread(() => AcceptInterrupts(interrupts)) { IsBackground = true }.Start();
                 string folder = Environment.GetEnvironmentVariable("CYVONEX_USB_PORTS") ?? Path.Combine(Path.GetTempPath(), "cyvonex-usb");
                 Directory.CreateDirectory(folder);
-                File.WriteAllText(Path.Combine(folder, usbPort), string.Format("{0} {1} {2}", _address,
+                usbFile = Path.Combine(folder, usbPort);
+                File.WriteAllText(usbFile, string.Format("{0} {1} {2}", _address,
                     ((IPEndPoint)http.LocalEndpoint).Port, ((IPEndPoint)interrupts.LocalEndpoint).Port));
             }
             if (_certificate != null)
@@ -90,6 +92,10 @@ namespace PrinterStandIn
             UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) });
 
             Uninstall(printer, port, usbPort == null);
+            if (usbFile != null)
+            {
+                File.Delete(usbFile);
+            }
             Console.WriteLine("PrinterStandIn: {0} removed", printer["Name"]);
             return 0;
         }

@@ -16,33 +16,34 @@ namespace CyvoNex.Tests
 {
     public class EventTests
     {
-        private static string EventTable(string agingStamp, string category = "DeviceAlertTableChanged")
+        internal static string EventTable(string agingStamp, string category = "DeviceAlertTableChanged")
         {
             return "<EventTable><Event><AgingStamp>" + agingStamp + "</AgingStamp><EventCategory>" + category + "</EventCategory>" +
                 "<Payload><ResourceURI>/DevMgmt/ProductStatusDyn.xml</ResourceURI><ResourceType>ledm:hpLedmProductStatusDyn</ResourceType></Payload></Event></EventTable>";
         }
 
         // An aging stamp newer than any this port has seen in earlier runs
-        private static int Stamp()
+        internal static int Stamp()
         {
             return (int)(DateTime.UtcNow - new DateTime(2020, 1, 1)).TotalSeconds;
         }
 
-        private static TestService StartService(string address, out TestClient client, out IHPDevice device)
+        /// <summary>Starts the service and discovers the device on the port; a client of the test's own registers.</summary>
+        internal static TestService StartService(string portName, out TestClient client, out IHPDevice device)
         {
             string channelUri = "CyvoNexEvents" + Guid.NewGuid().ToString("N").Substring(0, 8);
             TestService service = new TestService();
             service.Start(TestEnvironment.WriteSettings(TestEnvironment.NewFolder(), "ChannelURI string " + channelUri, "ObjectURI string " + channelUri + ".rem"));
-            Assert.True(TestEnvironment.WaitFor(() => service.IsPipeActivated && service.Devices.Values.Cast<IHPDevice>().Any(d => d.Address == address)));
-            service.Call("DeviceDiscoveryNetworkTimer_Tick", new object[] { null });
-            Assert.True(TestEnvironment.WaitFor(() => service.Devices.Values.Cast<IHPDevice>().Any(d => d.Address == address && d.IsDeviceConnected)));
-            device = service.Devices.Values.Cast<IHPDevice>().Single(d => d.Address == address);
+            Assert.True(TestEnvironment.WaitFor(() => service.IsPipeActivated && service.Devices.Values.Cast<IHPDevice>().Any(d => d.PortName == portName)));
+            service.Call(portName.StartsWith("IP_") ? "DeviceDiscoveryNetworkTimer_Tick" : "DeviceDiscoveryUsbTimer_Tick", new object[] { null });
+            Assert.True(TestEnvironment.WaitFor(() => service.Devices.Values.Cast<IHPDevice>().Any(d => d.PortName == portName && d.IsDeviceConnected)));
+            device = service.Devices.Values.Cast<IHPDevice>().Single(d => d.PortName == portName);
             client = new TestClient(channelUri, channelUri + ".rem");
             client.Service.OnFirstRegister(client.Guid, client.Url);
             return service;
         }
 
-        private static EventingPacket.SubPacket[] Kicks(TestClient client)
+        internal static EventingPacket.SubPacket[] Kicks(TestClient client)
         {
             lock (client.Calls)
             {
@@ -61,7 +62,7 @@ namespace CyvoNex.Tests
                 printer.Write("EventTable.xml", EventTable(stamp + "-1"));
                 TestClient client, other;
                 IHPDevice device;
-                TestService service = StartService("127.0.0.91", out client, out device);
+                TestService service = StartService("IP_127.0.0.91", out client, out device);
                 try
                 {
                     other = new TestClient(client.Service);
@@ -118,7 +119,7 @@ namespace CyvoNex.Tests
             {
                 TestClient client;
                 IHPDevice device;
-                TestService service = StartService("127.0.0.92", out client, out device);
+                TestService service = StartService("IP_127.0.0.92", out client, out device);
                 try
                 {
                     Assert.True(client.Service.RegisterForEvents(device.DeviceGUID, client.Guid, new[] { EventTypes.AlertTable }));

@@ -24,6 +24,7 @@ namespace CyvoNex.Tests
         {
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+            Environment.SetEnvironmentVariable("CYVONEX_USB_PORTS", Path.Combine(Root, "usb"));
             Console.SetOut(TextWriter.Synchronized(_log));
         }
 

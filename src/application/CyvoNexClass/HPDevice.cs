@@ -137,6 +137,7 @@ namespace CyvoNex
                 _ipAddressOfHost = IPAddressOfHost;
                 EmitEnumData();
                 EmulationFolderLocation = emulate;
+                _is64bit = Environment.Is64BitProcess;
                 DebugOutput.WriteLine("HPDevice() constructor - _is64bit = {0}", 3, _is64bit.ToString());
             }
             else
@@ -365,7 +366,7 @@ namespace CyvoNex
             ConnectionType connection = ConnectionType.Unknown;
             string portName = _transportStruct.szPortName.ToLower();
 
-            if (-1 != portName.IndexOf("usb"))
+            if (-1 != portName.IndexOf("usb") || portName.StartsWith("dot4"))
             {
                 connection = ConnectionType.USB;
                 _transportStruct.IsNetworked = false;
