@@ -10,7 +10,7 @@ namespace CyvoNex.Tests
         public void PersistedValuesRoundTripPerPort()
         {
             new Com.HP.App.HPTools.Preferences(TestEnvironment.WriteSettings(TestEnvironment.NewFolder()).Replace("/CyvoNex.exe", ""));
-            string port = "127.0.0." + new Random().Next(100, 250);
+            string port = "IP_127.0.0.31_" + Guid.NewGuid().ToString("N").Substring(0, 6);
             string other = "USB" + Guid.NewGuid().ToString("N").Substring(0, 6);
 
             Assert.Equal(string.Empty, AppUtilities.GetPersistedValue(port, AdapterProperty.MacAddress));
