@@ -64,6 +64,7 @@ namespace PrinterStandIn
             int httpPort = int.Parse(printer["HttpPort"]);
             TcpListener http = Listen(IPAddress.Parse(_address), usbPort != null ? 0 : httpPort);
             string port = usbPort ?? "IP_" + registryAddress;
+            printer["Name"] += " (" + port + ")";
             string usbFile = null;
 
             if (usbPort != null)

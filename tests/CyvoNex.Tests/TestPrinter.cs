@@ -168,9 +168,7 @@ namespace CyvoNex.Tests
             Folder = TestEnvironment.NewFolder();
             foreach (KeyValuePair<string, string> document in TestPrinter.Example(example, address))
             {
-                // a printer name of its own: Mono's registry keeps the values of a key it has read
-                File.WriteAllText(Path.Combine(Folder, document.Key), document.Key == "printer.txt" ?
-                    document.Value.Replace("Printer\n", "Printer " + address + "\n") : document.Value);
+                File.WriteAllText(Path.Combine(Folder, document.Key), document.Value);
             }
             System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("mono",
                 "\"" + Path.Combine(TestEnvironment.ProgramFolder, "PrinterStandIn.exe") + "\" \"" + Folder + "\" " + address + " " + string.Join(" ", options))
