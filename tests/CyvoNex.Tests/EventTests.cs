@@ -135,6 +135,9 @@ namespace CyvoNex.Tests
                 {
                     service.Halt();
                 }
+
+                // Job 1: stopping the service unregisters the device's events
+                Assert.True(TestEnvironment.WaitFor(() => printer.Count("DELETE /EventMgmt/SubscriptionList.xml/1") == 1));
             }
         }
 
