@@ -63,9 +63,7 @@ namespace CyvoNex.Tests
         public void ClientTalksToTheServiceOverIpc()
         {
             TestEnvironment.RemovePrinters();
-            string products = TestEnvironment.WriteProducts(TestEnvironment.NewFolder(), "Emulated PLSXML Emulated Driver");
-            Directory.CreateDirectory(Path.Combine(products, "Emulated", "hp"));
-            File.WriteAllText(Path.Combine(products, "Emulated", "hp", "status.xml"), "<status>ready</status>");
+            string products = TestEnvironment.EmulatedProducts();
             TestEnvironment.InstallPrinter("Ipc Printer", "Emulated Driver", "IP_127.0.0.81", "127.0.0.81");
             string channelUri = "CyvoNexIpcTest" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
 

@@ -13,9 +13,7 @@ namespace CyvoNex.Tests
         public void EmulatedDeviceAnswersFromItsProductFiles()
         {
             TestEnvironment.RemovePrinters();
-            string products = TestEnvironment.WriteProducts(TestEnvironment.NewFolder(), "Emulated PLSXML Emulated Driver");
-            Directory.CreateDirectory(Path.Combine(products, "Emulated", "hp"));
-            File.WriteAllText(Path.Combine(products, "Emulated", "hp", "status.xml"), "<status>ready</status>");
+            string products = TestEnvironment.EmulatedProducts();
             TestEnvironment.InstallPrinter("Emulated Printer", "Emulated Driver", "IP_127.0.0.51", "127.0.0.51");
 
             TestService service = new TestService();

@@ -132,6 +132,15 @@ namespace CyvoNex.Tests
             return info;
         }
 
+        /// <summary>A products folder whose "Emulated Driver" product answers from its hp/ folder (status.xml).</summary>
+        public static string EmulatedProducts()
+        {
+            string products = WriteProducts(NewFolder(), "Emulated PLSXML Emulated Driver");
+            Directory.CreateDirectory(Path.Combine(products, "Emulated", "hp"));
+            File.WriteAllText(Path.Combine(products, "Emulated", "hp", "status.xml"), "<status>ready</status>");
+            return products;
+        }
+
         public static void RemovePrinters()
         {
             Registry.LocalMachine.DeleteSubKeyTree(PrinterEnumeration.PrintersKey, false);
