@@ -16,7 +16,8 @@ namespace CyvoNex
     using System.Threading;
     using Microsoft.Win32;
     using Com.HP.App.HPTools;
-    using Com.HP.App.HPTools.HPDebug; using HPDebug = Com.HP.App.HPTools.HPDebug;
+    using Com.HP.App.HPTools.HPDebug;
+    using HPDebug = Com.HP.App.HPTools.HPDebug;
 
     /// <summary>
     /// Windows service that tracks laserJet printers and serves client requests.
@@ -2538,7 +2539,8 @@ namespace CyvoNex
                             {
                                 // there are no clients registered for device events
                                 // so unregister from the device as well.
-                                _deviceRWL.ReleaseReaderLock(); Im_ClientUnregisterForEventsEvent(DeviceGUID, ClientGUID, ref Registered);
+                                _deviceRWL.ReleaseReaderLock();
+                                Im_ClientUnregisterForEventsEvent(DeviceGUID, ClientGUID, ref Registered);
                             }
                         }
                     }

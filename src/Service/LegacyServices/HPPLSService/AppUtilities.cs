@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
-using Com.HP.App.HPTools.HPDebug; using HPDebug = Com.HP.App.HPTools.HPDebug;
+using Com.HP.App.HPTools.HPDebug;
+using HPDebug = Com.HP.App.HPTools.HPDebug;
 using Com.HP.App.HPTools;
 using System.Xml.Serialization;
 using System.Collections.Generic;

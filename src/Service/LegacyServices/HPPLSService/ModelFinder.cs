@@ -2,7 +2,8 @@ using System;
 using System.IO;
 using System.Xml.Serialization;
 using System.Collections.Specialized;
-using Com.HP.App.HPTools.HPDebug; using HPDebug = Com.HP.App.HPTools.HPDebug;
+using Com.HP.App.HPTools.HPDebug;
+using HPDebug = Com.HP.App.HPTools.HPDebug;
 
 namespace CyvoNex
 {

@@ -1,7 +1,8 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
-using Com.HP.App.HPTools.HPDebug; using HPDebug = Com.HP.App.HPTools.HPDebug;
+using Com.HP.App.HPTools.HPDebug;
+using HPDebug = Com.HP.App.HPTools.HPDebug;
 using Com.HP.App.HPTools.OSUtils;
 using Com.HP.App.HPToolkit.HPStreams;
 using System.Xml;
