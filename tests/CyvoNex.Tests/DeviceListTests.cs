@@ -37,7 +37,7 @@ namespace CyvoNex.Tests
             string legacy = TestEnvironment.NewFolder();
             TestEnvironment.WriteProducts(Path.Combine(legacy, "products"), "FX PLSXML Legacy FX Driver");
             Registry.SetValue(LegacyKey, "InstallFolder", legacy + Path.DirectorySeparatorChar);
-            TestEnvironment.InstallPrinter("Ledm", "CyvoNex LEDM Printer Driver", "IP_127.0.0.41", "127.0.0.41");
+            TestEnvironment.InstallPrinter("Ledm", "CyvoNex LEDM Printer Driver", "IP_127.0.0.41", "127.0.0.41", "00:11:22:33:44:55");
             TestEnvironment.InstallPrinter("Pls", "CyvoNex PLSXML Printer Driver", "IP_127.0.0.42", "127.0.0.42");
             TestEnvironment.InstallPrinter("Marvel", "CyvoNex MarvinCetus Printer Driver", "IP_127.0.0.43", "127.0.0.43");
             TestEnvironment.InstallPrinter("Fx", "Legacy FX Driver", "IP_127.0.0.44", "127.0.0.44");
@@ -53,6 +53,7 @@ namespace CyvoNex.Tests
                 Assert.IsType<HPPLSXMLDevice>(service.Device("Pls"));
                 Assert.IsType<HPMarvelLEDMDevice>(service.Device("Marvel"));
                 Assert.IsType<HPPLSXMLDevice>(service.Device("Fx"));
+                Assert.Equal("00:11:22:33:44:55", service.Device("Ledm").MAC);
                 string ledmGuid = service.Device("Ledm").DeviceGUID;
 
                 Registry.LocalMachine.DeleteSubKeyTree(PrinterEnumeration.PrintersKey + @"\Pls");

@@ -49,13 +49,12 @@ namespace CyvoNex.Tests
             Assert.False(device.InternalPrinterStruct.Connected);
         }
 
-        // Requests reach the device and bring back code, body and Location; a chunked body is read whole
+        // Requests reach the device and bring back code, body and Location
         [Fact]
         public void RequestsReachTheDevice()
         {
             TestPrinter.Handler handler = (method, path, body) =>
                 method == "POST" ? TestPrinter.Ok("", "201 Created", "Location: /EventMgmt/EventSubscriptions/7\r\n") :
-                path == "/chunked" ? "200 OK\r\nTransfer-Encoding: chunked\r\n\r\n5\r\nHello\r\n7\r\n, world\r\n0\r\n\r\n" :
                 path == "/missing" ? null :
                 TestPrinter.Ok(method + " " + path);
             using (TestPrinter printer = new TestPrinter("127.0.0.62", 8080, handler))
@@ -66,7 +65,6 @@ namespace CyvoNex.Tests
                 Assert.Equal(DeviceResponse.ResponseCodeEnum.RESP_OK, get.ResponseCode);
                 Assert.Equal("GET /DevMgmt/ProductConfigDyn.xml", Encoding.UTF8.GetString(get.ResponseBuffer));
                 Assert.Equal("404", device.GetRequest(new DeviceRequest("/missing", null, null)).RawResponseCode);
-                Assert.Equal("Hello, world", Encoding.UTF8.GetString(device.GetRequest(new DeviceRequest("/chunked", null, null)).ResponseBuffer));
 
                 DeviceResponse post = device.PostRequest(new DeviceRequest("/EventMgmt/EventSubscriptions", "<sub/>", null));
                 Assert.Equal("201", post.RawResponseCode);

@@ -82,7 +82,8 @@ namespace CyvoNex.Tests
                     EventingPacket.SubPacket kick = Kicks(client).Single(k => k.AgingStamp == stamp + "-2");
                     Assert.Equal(device.DeviceGUID, kick.DeviceGuid);
                     Assert.Equal(EventTypes.AlertTable, kick.EventType);
-                    Assert.True(device.CanReceiveKickEvents);
+                    // the event timer may poll the table first; the stand-in's kick still arrives
+                    Assert.True(TestEnvironment.WaitFor(() => device.CanReceiveKickEvents));
 
                     int kicks = Kicks(client).Length;
                     int reads = printer.Count("GET /EventMgmt/EventTable.xml");
@@ -115,7 +116,13 @@ namespace CyvoNex.Tests
         {
             TestEnvironment.RemovePrinters();
             int stamp = Stamp();
-            using (StandIn printer = new StandIn("ledm", "127.0.0.92"))
+            // the test's own printer never kicks: a new table reaches the service through the event timer only
+            Dictionary<string, string> documents = TestPrinter.Example("ledm", "127.0.0.92");
+            TestPrinter.Handler answer = TestPrinter.Documents(documents);
+            TestEnvironment.InstallPrinter("Polled Printer", "CyvoNex LEDM Printer Driver", "IP_127.0.0.92", "127.0.0.92");
+            using (TestPrinter printer = new TestPrinter("127.0.0.92", 8080, (method, path, body) =>
+                method == "POST" ? TestPrinter.Ok("", "201 Created", "Location: http://127.0.0.92/EventMgmt/SubscriptionList.xml/1\r\n") :
+                method == "DELETE" ? TestPrinter.Ok("") : answer(method, path, body)))
             {
                 TestClient client;
                 IHPDevice device;
@@ -123,13 +130,12 @@ namespace CyvoNex.Tests
                 try
                 {
                     Assert.True(client.Service.RegisterForEvents(device.DeviceGUID, client.Guid, new[] { EventTypes.AlertTable }));
-                    device.CanReceiveKickEvents = false;
-                    File.WriteAllText(Path.Combine(printer.Folder, "EventTable.xml"), EventTable(stamp + "-5"));
-                    File.SetLastWriteTimeUtc(Path.Combine(printer.Folder, "EventTable.xml"), DateTime.UtcNow);
+                    documents["EventTable.xml"] = EventTable(stamp + "-5");
 
                     service.Call("DeviceEventTimer_Tick", new object[] { null });
 
                     Assert.True(TestEnvironment.WaitFor(() => Kicks(client).Any(k => k.AgingStamp == stamp + "-5")));
+                    Assert.False(device.CanReceiveKickEvents);
                 }
                 finally
                 {
@@ -137,7 +143,7 @@ namespace CyvoNex.Tests
                 }
 
                 // Job 1: stopping the service unregisters the device's events
-                Assert.True(TestEnvironment.WaitFor(() => printer.Count("DELETE /EventMgmt/SubscriptionList.xml/1") == 1));
+                Assert.True(TestEnvironment.WaitFor(() => { lock (printer.Requests) { return printer.Requests.Contains("DELETE /EventMgmt/SubscriptionList.xml/1"); } }));
             }
         }
 

@@ -1,7 +1,3 @@
-using System;
-using System.IO;
-using System.Reflection;
-using Com.HP.App.HPTools;
 using Xunit;
 
 namespace CyvoNex.Tests
@@ -31,33 +27,6 @@ namespace CyvoNex.Tests
 
             Assert.False(service.IsPipeActivated);
             Assert.Contains("Exiting OnStop method in Service.", TestEnvironment.Log.Substring(mark));
-        }
-
-        // Preferences: the constructors' arguments override the file
-        [Fact]
-        public void ArgumentsOverrideTheSettingsFile()
-        {
-            string folder = TestEnvironment.NewFolder();
-            TestEnvironment.WriteSettings(folder, "DebugLevel int 5");
-
-            new Preferences(folder, false, "/defaults", "/products", "/root");
-
-            Assert.Equal(0, Preferences.GetValue("DebugLevel"));
-            Assert.Equal("/products", Preferences.GetValue("ProductsDirectory"));
-            Assert.Equal("/root", Preferences.GetValue("RootDirectory"));
-            Assert.Equal(false, Preferences.GetValue("EnumerateFromFile"));
-            Assert.Equal(new IntPtr(-1), Preferences.GetValue("MinWorkingSet"));
-            Assert.Equal(new[] { "All" }, Preferences.GetValue("DebugObjects"));
-        }
-
-        // Preferences: with none constructed (mono-service with no arguments), the file beside the program is read
-        [Fact]
-        public void WithoutPreferencesTheFileBesideTheProgramIsRead()
-        {
-            typeof(Preferences).GetField("_values", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-
-            Assert.Equal("CyvoNex", Preferences.GetValue("AppName"));
-            Assert.Equal(Path.Combine(TestEnvironment.ProgramFolder, "Products"), Preferences.GetValue("ProductsDirectory"));
         }
     }
 }

@@ -18,6 +18,8 @@ namespace CyvoNex.Tests
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "cyvonex-tests-" + Guid.NewGuid().ToString("N"));
         private static readonly StringWriter _log = new StringWriter();
+        // writes lock the synchronized writer itself, so reads of the log lock it too
+        private static readonly TextWriter _out = TextWriter.Synchronized(_log);
         private static int _channels;
 
         static TestEnvironment()
@@ -25,7 +27,7 @@ namespace CyvoNex.Tests
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             Environment.SetEnvironmentVariable("CYVONEX_USB_PORTS", Path.Combine(Root, "usb"));
-            Console.SetOut(TextWriter.Synchronized(_log));
+            Console.SetOut(_out);
         }
 
         public static string ProgramFolder
@@ -43,7 +45,7 @@ namespace CyvoNex.Tests
         /// <summary>The log written so far, and a mark to read what follows.</summary>
         public static string Log
         {
-            get { lock (_log) { return _log.ToString(); } }
+            get { lock (_out) { return _log.ToString(); } }
         }
 
         /// <summary>

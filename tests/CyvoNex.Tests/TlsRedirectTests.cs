@@ -15,21 +15,32 @@ namespace CyvoNex.Tests
         public void RedirectToHttpsIsFollowedOn443()
         {
             new Com.HP.App.HPTools.Preferences(Path.GetDirectoryName(TestEnvironment.WriteSettings(TestEnvironment.NewFolder())));
-            X509Certificate2 certificate = TrustedCertificate("localhost");
-            using (TestPrinter printer = new TestPrinter("127.0.0.64", 8080, (method, path, body) => TestPrinter.Ok("secure " + path), certificate))
+            string trusted;
+            X509Certificate2 certificate = TrustedCertificate("localhost", out trusted);
+            try
             {
-                HPLEDMDevice device = new HPLEDMDevice(TestEnvironment.Printer("127.0.0.64"), "127.0.0.1", null, new Hashtable());
+                using (TestPrinter printer = new TestPrinter("127.0.0.64", 8080, (method, path, body) => TestPrinter.Ok("secure " + path), certificate))
+                {
+                    HPLEDMDevice device = new HPLEDMDevice(TestEnvironment.Printer("127.0.0.64"), "127.0.0.1", null, new Hashtable());
 
-                DeviceResponse response = device.GetRequest(new DeviceRequest("/DevMgmt/ProductConfigDyn.xml", null, null));
+                    DeviceResponse response = device.GetRequest(new DeviceRequest("/DevMgmt/ProductConfigDyn.xml", null, null));
 
-                Assert.Equal("200", response.RawResponseCode);
-                Assert.Equal("secure /DevMgmt/ProductConfigDyn.xml", Encoding.UTF8.GetString(response.ResponseBuffer));
-                Assert.Equal(new[] { "GET /DevMgmt/ProductConfigDyn.xml", "TLS GET /DevMgmt/ProductConfigDyn.xml" }, printer.Requests);
+                    Assert.Equal("200", response.RawResponseCode);
+                    Assert.Equal("secure /DevMgmt/ProductConfigDyn.xml", Encoding.UTF8.GetString(response.ResponseBuffer));
+                    Assert.Equal(new[] { "GET /DevMgmt/ProductConfigDyn.xml", "TLS GET /DevMgmt/ProductConfigDyn.xml" }, printer.Requests);
+                }
+            }
+            finally
+            {
+                File.Delete(trusted);
             }
         }
 
-        /// <summary>A self-signed certificate for the host name, trusted by Mono's store for the test.</summary>
-        private static X509Certificate2 TrustedCertificate(string hostName)
+        /// <summary>
+        /// A self-signed certificate for the host name, trusted by Mono's store for the test
+        /// through the file it writes there (trusted), which the test deletes.
+        /// </summary>
+        private static X509Certificate2 TrustedCertificate(string hostName, out string trusted)
         {
             string folder = TestEnvironment.NewFolder();
             Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=" + hostName + " -addext subjectAltName=DNS:" + hostName +
@@ -39,7 +50,13 @@ namespace CyvoNex.Tests
             string trust = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
             Directory.CreateDirectory(trust);
             string hash = Run("openssl", "x509 -hash -noout -in cert.pem", folder).Trim();
-            File.Copy(Path.Combine(folder, "cert.pem"), Path.Combine(trust, hash + ".0"), true);
+            int next = 0;
+            while (File.Exists(Path.Combine(trust, hash + "." + next)))
+            {
+                next++;
+            }
+            trusted = Path.Combine(trust, hash + "." + next);
+            File.Copy(Path.Combine(folder, "cert.pem"), trusted);
             return new X509Certificate2(Path.Combine(folder, "cert.pfx"), string.Empty);
         }
 

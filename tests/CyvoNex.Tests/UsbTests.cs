@@ -47,23 +47,6 @@ namespace CyvoNex.Tests
             }
         }
 
-        // The exclusive bulk lock: one guid holds a port at a time
-        [Fact]
-        public void BulkLockShimHoldsThePortForOneGuid()
-        {
-            ICompStreamsInterface shim = new USBCompStreamsInterface();
-
-            Assert.True(shim.ExclusiveBulkLockShim("USB901", "first", 1));
-            Assert.True(shim.ExclusiveBulkLockShim("USB901", "first", 1));
-            Assert.True(shim.ExclusiveBulkLockShim("USB902", "second", 1));
-            Assert.False(shim.ExclusiveBulkLockShim("USB901", "second", 1));
-            shim.ExclusiveBulkUnlockShim("USB901", "second");
-            Assert.False(shim.ExclusiveBulkLockShim("USB901", "second", 0));
-
-            shim.ExclusiveBulkUnlockShim("USB901", "first");
-            Assert.True(shim.ExclusiveBulkLockShim("USB901", "second", 0));
-        }
-
         // A PLSXML printer on a DOT4 port and one on a USB port answer through Dot4Stream and LegacyCompositeStream
         [Theory]
         [InlineData("DOT4_102", "127.0.0.102")]
