@@ -40,11 +40,12 @@ namespace Com.HP.App.HPToolkit.HPStreams
     }
 
     /// <summary>
-    /// A TcpClient that connects within a timeout.
+    /// A TcpClient that connects within a timeout, to an IPv4 or IPv6 address (or a host name).
     /// </summary>
     public class MyTcpClient : TcpClient
     {
         public MyTcpClient(string address, int port, int timeout)
+            : base(address.Contains(":") ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork)
         {
             IAsyncResult connecting = BeginConnect(address, port, null, null);
             if (!connecting.AsyncWaitHandle.WaitOne(timeout > 0 ? timeout : Timeout.Infinite))

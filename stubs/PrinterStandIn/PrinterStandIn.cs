@@ -6,7 +6,8 @@
 //
 //   mono PrinterStandIn.exe <folder> <address> [usb:<port name>] [cert:<pfx file>] [registry:<address>]
 //
-// <folder>/printer.txt holds "Name", "Driver", "HttpPort" and "Mac" lines. With usb: the printer
+// <folder>/printer.txt holds "Name", "Driver", "HttpPort" and "Mac" lines. The documents' IPv4
+// address fields are answered with <address>, whatever the example holds. With usb: the printer
 // is installed on that USB port and the service's USB streams reach it through a file named
 // like the port in $CYVONEX_USB_PORTS (default /tmp/cyvonex-usb). With cert: plain requests
 // get a 301 to https and TLS is served on 443. With registry: the printer is installed with
@@ -20,6 +21,7 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Win32;
 using Mono.Unix;
@@ -258,7 +260,13 @@ namespace PrinterStandIn
             }
 
             string file = Path.Combine(_folder, path.Substring(path.LastIndexOf('/') + 1));
-            return File.Exists(file) ? File.ReadAllText(file) : null;
+            return File.Exists(file) ? OwnAddress(File.ReadAllText(file)) : null;
+        }
+
+        // A printer reports the address it is on: each IPv4 address field holds <address>
+        static string OwnAddress(string document)
+        {
+            return Regex.Replace(document, @"(<(\w+:)?IPAddress>)\d+\.\d+\.\d+\.\d+(</)", "${1}" + _address + "${3}");
         }
 
         // Each subscription as it was posted, with its SubscriptionId

@@ -116,6 +116,23 @@ namespace CyvoNex.Tests
             }
         }
 
+        // Job 8: a device whose MAC only an IPv6 neighbour entry holds is found there (the IPv6 branch)
+        [Fact]
+        public void DeviceIsFoundByItsMacAmongTheIPv6Neighbours()
+        {
+            using (new NeighbourEntry("::1", Mac))
+            using (new TestPrinter("::1", 8080, TestPrinter.Documents(TestPrinter.Example("ledm", "127.0.0.121"))))
+            {
+                HPLEDMDevice device = Device(null, Mac, "127.0.0.120");
+
+                Assert.True(device.DeviceDiscovery());
+
+                Assert.Equal("::1", device.Address);
+                Assert.Equal(new[] { "::1" }, device.IPv6Addresses);
+                Assert.Equal("::1", AppUtilities.GetPersistedValue(device.PortName, AdapterProperty.IpAddress));
+            }
+        }
+
         // hpzjcd01: a MAC of the neighbour table gives its address, whatever its separators; an unknown MAC none
         [Fact]
         public void NeighbourTableLookup()

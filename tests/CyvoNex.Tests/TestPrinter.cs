@@ -166,9 +166,9 @@ namespace CyvoNex.Tests
         public StandIn(string example, string address, params string[] options)
         {
             Folder = TestEnvironment.NewFolder();
-            foreach (KeyValuePair<string, string> document in TestPrinter.Example(example, address))
+            foreach (string file in Directory.GetFiles(Path.Combine(TestEnvironment.ProgramFolder, "examples", example)))
             {
-                File.WriteAllText(Path.Combine(Folder, document.Key), document.Value);
+                File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
             }
             System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("mono",
                 "\"" + Path.Combine(TestEnvironment.ProgramFolder, "PrinterStandIn.exe") + "\" \"" + Folder + "\" " + address + " " + string.Join(" ", options))
