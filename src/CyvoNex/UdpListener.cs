@@ -176,7 +176,7 @@ namespace CyvoNex
 
 								int someNumber = 43;
 								_udpListeningThread.Abort(someNumber as object);
-								_udpListener.Close();
+								_udpListener?.Close();
 								_udpListeningThread = null;
 								_isListening = false;
 							}
