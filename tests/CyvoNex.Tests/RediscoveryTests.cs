@@ -121,7 +121,7 @@ namespace CyvoNex.Tests
         public void DeviceIsFoundByItsMacAmongTheIPv6Neighbours()
         {
             using (new NeighbourEntry("::1", Mac))
-            using (new TestPrinter("::1", 8080, TestPrinter.Documents(TestPrinter.Example("ledm", "127.0.0.121"))))
+            using (new TestPrinter("::1", 8080, TestPrinter.Documents(TestPrinter.Example("ledm", "::1"))))
             {
                 HPLEDMDevice device = Device(null, Mac, "127.0.0.120");
 
