@@ -51,7 +51,7 @@ namespace CyvoNex
 			{
 				DebugOutput.WriteLine("UdpListener: RegisterUdpLister() - acquiring writer lock", 3);
 				_rwLock.AcquireWriterLock(_lockTimeOut);
-				if(_udpListeningThread == null)
+				if(_udpListeningThread == null || !_udpListeningThread.IsAlive)
 				{
 					_udpListeningThread = new Thread(new ThreadStart(DoUdpPortListening));
 					_udpListeningThread.Start();

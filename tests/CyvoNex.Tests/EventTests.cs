@@ -110,6 +110,43 @@ namespace CyvoNex.Tests
             }
         }
 
+        // Job 10: a listener that gave up on a taken port starts again when a device registers again
+        [Fact]
+        public void UdpListenerStartsAgainAfterItsPortWasTaken()
+        {
+            new Com.HP.App.HPTools.Preferences(Path.GetDirectoryName(TestEnvironment.WriteSettings(TestEnvironment.NewFolder())));
+            TestPrinter.Handler answer = TestPrinter.Documents(TestPrinter.Example("ledm", "127.0.0.94"));
+            using (new TestPrinter("127.0.0.94", 8080, (method, path, body) =>
+                method == "POST" ? TestPrinter.Ok("", "201 Created", "Location: http://127.0.0.94/EventMgmt/SubscriptionList.xml/1\r\n") :
+                method == "DELETE" ? TestPrinter.Ok("") : answer(method, path, body)))
+            {
+                HPLEDMDevice device = new HPLEDMDevice(TestEnvironment.Printer("127.0.0.94"), "127.0.0.1", null, new Hashtable());
+                Assert.True(device.DeviceDiscovery());
+                FieldInfo thread = typeof(UdpListener).GetField("_udpListeningThread", BindingFlags.NonPublic | BindingFlags.Instance);
+                using (Socket other = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ExclusiveAddressUse = true })
+                {
+                    other.Bind(new IPEndPoint(IPAddress.Any, 3911));
+                    Assert.True(device.RegisterEventListener());
+                    Assert.True(((Thread)thread.GetValue(UdpListener.Instance())).Join(5000));
+                }
+                Assert.True(device.UnregisterEventListener());
+                try
+                {
+                    Assert.True(device.RegisterEventListener());
+                    Assert.True(TestEnvironment.WaitFor(() => ((UdpListener)UdpListener.Instance()).IsListening));
+                    using (UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.94"), 0)))
+                    {
+                        udp.Send(new byte[] { 1 }, 1, new IPEndPoint(IPAddress.Loopback, 3911));
+                    }
+                    Assert.True(TestEnvironment.WaitFor(() => device.CanReceiveKickEvents));
+                }
+                finally
+                {
+                    device.UnregisterEventListener();
+                }
+            }
+        }
+
         // Job 11: a registered device that gets no kicks is polled by the event timer
         [Fact]
         public void RegisteredDeviceWithoutKicksIsPolled()
