@@ -3,7 +3,7 @@ using System.Collections;
 namespace CyvoNex
 {
     /// <summary>
-    /// The third-party (MarvinCetus) LEDM device: the LEDM device of this folder.
+    /// The third-party (MarvinCetus) LEDM device.
     /// </summary>
     public class HPMarvelLEDMDevice : HPLEDMDevice
     {
