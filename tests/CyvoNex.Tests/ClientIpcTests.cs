@@ -58,7 +58,7 @@ namespace CyvoNex.Tests
 
     public class ClientIpcTests
     {
-        // Job 9: a client registers, lists the devices, sends requests by device GUID and gets the notices
+        // A client registers, lists the devices, sends requests by device GUID and gets the notices
         [Fact]
         public void ClientTalksToTheServiceOverIpc()
         {

@@ -15,7 +15,7 @@ namespace CyvoNex.Tests
             TestEnvironment.RemovePrinters();
         }
 
-        // Job 4: the product lists of a folder give the drivers, their models and the parents
+        // The product lists of a folder give the drivers, their models and the parents
         [Fact]
         public void ModelFinderReadsTheProductLists()
         {
@@ -30,7 +30,7 @@ namespace CyvoNex.Tests
             Assert.Equal("LEDM", finder.Parents["Alpha"]);
         }
 
-        // Jobs 2 and 4: registry printers become devices of their model's type; renames and removals follow
+        // Registry printers become devices of their model's type; renames and removals follow
         [Fact]
         public void RegistryPrintersBecomeDevicesOfTheirType()
         {
@@ -72,7 +72,7 @@ namespace CyvoNex.Tests
             }
         }
 
-        // Job 3: EnumerateFromFile reads the printers of DefaultsDirectory/Enum.xml instead of the system's
+        // EnumerateFromFile reads the printers of DefaultsDirectory/Enum.xml instead of the system's
         [Fact]
         public void EnumerateFromFileTracksThePrintersOfEnumXml()
         {
@@ -96,7 +96,7 @@ namespace CyvoNex.Tests
             }
         }
 
-        // Job 2: with no device at the enumeration tick, the service stops itself
+        // With no device at the enumeration tick, the service stops itself
         [Fact]
         public void WithNoDeviceTheEnumerationTickStopsTheService()
         {

@@ -18,7 +18,7 @@ namespace CyvoNex.Tests
             "<FirmwareDatecode>20120703</FirmwareDatecode><HardwareAddress>001B78AABBCC</HardwareAddress>" +
             "<IPAddress>127.0.0.61</IPAddress><IPv6Address>::1</IPv6Address></ProductInformation>";
 
-        // Job 7: a PLSXML device on the network gives model, serial, version, MAC and addresses, and its alerts;
+        // A PLSXML device on the network gives model, serial, version, MAC and addresses, and its alerts;
         // once it stops answering, requests give 904 and it is marked disconnected
         [Fact]
         public void PlsxmlDeviceIsDiscoveredAndFiresOnAlerts()

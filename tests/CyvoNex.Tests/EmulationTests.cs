@@ -8,7 +8,7 @@ namespace CyvoNex.Tests
 {
     public class EmulationTests
     {
-        // Job 5: a product folder with an hp/ folder makes its devices answer from its files
+        // A product folder with an hp/ folder makes its devices answer from its files
         [Fact]
         public void EmulatedDeviceAnswersFromItsProductFiles()
         {

@@ -51,7 +51,7 @@ namespace CyvoNex.Tests
             }
         }
 
-        // Job 10: subscription, UDP kicks, EventKick to the clients registered for the type, unregistration
+        // Subscription, UDP kicks, EventKick to the clients registered for the type, unregistration
         [Fact]
         public void NetworkEventsReachTheRegisteredClients()
         {
@@ -110,7 +110,7 @@ namespace CyvoNex.Tests
             }
         }
 
-        // Job 10: a listener that gave up on a taken port starts again when a device registers again
+        // A listener that gave up on a taken port starts again when a device registers again
         [Fact]
         public void UdpListenerStartsAgainAfterItsPortWasTaken()
         {
@@ -147,7 +147,7 @@ namespace CyvoNex.Tests
             }
         }
 
-        // Job 11: a registered device that gets no kicks is polled by the event timer
+        // A registered device that gets no kicks is polled by the event timer
         [Fact]
         public void RegisteredDeviceWithoutKicksIsPolled()
         {
@@ -179,7 +179,7 @@ namespace CyvoNex.Tests
                     service.Halt();
                 }
 
-                // Job 1: stopping the service unregisters the device's events
+                // Stopping the service unregisters the device's events
                 Assert.True(TestEnvironment.WaitFor(() => { lock (printer.Requests) { return printer.Requests.Contains("DELETE /EventMgmt/SubscriptionList.xml/1"); } }));
             }
         }

@@ -12,7 +12,7 @@ namespace CyvoNex.Tests
             new Com.HP.App.HPTools.Preferences(System.IO.Path.GetDirectoryName(TestEnvironment.WriteSettings(TestEnvironment.NewFolder())));
         }
 
-        // Job 6: model, serial and firmware date; MAC, host name and address through IoMgmt; adapters
+        // Model, serial and firmware date; MAC, host name and address through IoMgmt; adapters
         // persisted for the port; connected, told once
         [Fact]
         public void NetworkLedmDeviceIsDiscoveredThroughIoMgmt()
@@ -39,7 +39,7 @@ namespace CyvoNex.Tests
             }
         }
 
-        // Job 6: without IoMgmt, MAC, host name and addresses come from IoConfigDyn, with the IPv6 list of its LEDM version
+        // Without IoMgmt, MAC, host name and addresses come from IoConfigDyn, with the IPv6 list of its LEDM version
         [Theory]
         [InlineData("1.0")]
         [InlineData("1.5")]

@@ -5,7 +5,7 @@ namespace CyvoNex.Tests
 {
     public class PersistenceTests
     {
-        // Job 14: per-port adapter values survive, each port in its own table
+        // Per-port adapter values survive, each port in its own table
         [Fact]
         public void PersistedValuesRoundTripPerPort()
         {

@@ -50,7 +50,7 @@ namespace CyvoNex.Tests
             return new HPLEDMDevice(info, "127.0.0.1", null, new Hashtable());
         }
 
-        // Job 8: a device not answering at its address is found at the next enumerated address that answers with its MAC
+        // A device not answering at its address is found at the next enumerated address that answers with its MAC
         [Fact]
         public void DeviceIsFoundAtAnotherEnumeratedAddress()
         {
@@ -66,7 +66,7 @@ namespace CyvoNex.Tests
             }
         }
 
-        // Job 8: a device found at none of its addresses, nor by its MAC, stays disconnected
+        // A device found at none of its addresses, nor by its MAC, stays disconnected
         [Fact]
         public void DeviceFoundNowhereStaysDisconnected()
         {
@@ -78,7 +78,7 @@ namespace CyvoNex.Tests
             Assert.Equal("127.0.0.117", device.Address);
         }
 
-        // Job 8: a WSD printer takes the address of its registry LocationInformation
+        // A WSD printer takes the address of its registry LocationInformation
         [Fact]
         public void WsdPrinterTakesItsAddressFromTheRegistry()
         {
@@ -100,7 +100,7 @@ namespace CyvoNex.Tests
             Registry.LocalMachine.DeleteSubKeyTree(key);
         }
 
-        // Job 8: a device at none of its enumerated addresses is found by its MAC in the neighbour table (hpzjcd01)
+        // A device at none of its enumerated addresses is found by its MAC in the neighbour table (hpzjcd01)
         [Fact]
         public void DeviceIsFoundByItsMacInTheNeighbourTable()
         {
@@ -116,7 +116,7 @@ namespace CyvoNex.Tests
             }
         }
 
-        // Job 8: a device whose MAC only an IPv6 neighbour entry holds is found there (the IPv6 branch)
+        // A device whose MAC only an IPv6 neighbour entry holds is found there (the IPv6 branch)
         [Fact]
         public void DeviceIsFoundByItsMacAmongTheIPv6Neighbours()
         {

@@ -4,7 +4,7 @@ namespace CyvoNex.Tests
 {
     public class ServiceStartTests
     {
-        // Job 1: OnStart takes the settings, starts the timers and opens the channel; OnStop closes it
+        // OnStart takes the settings, starts the timers and opens the channel; OnStop closes it
         [Fact]
         public void StartTakesTheSettingsOpensTheChannelAndStopClosesIt()
         {

@@ -10,7 +10,7 @@ namespace CyvoNex.Tests
 {
     public class TlsRedirectTests
     {
-        // Job 13: a device answering 301 with an https Location is asked again on 443 through TlsStream
+        // A device answering 301 with an https Location is asked again on 443 through TlsStream
         [Fact]
         public void RedirectToHttpsIsFollowedOn443()
         {

@@ -9,7 +9,7 @@ namespace CyvoNex.Tests
 {
     public class UsbTests
     {
-        // Job 12: an LEDM printer on a USB port: discovery, USB subscription, interrupts, offline when it stops answering
+        // An LEDM printer on a USB port: discovery, USB subscription, interrupts, offline when it stops answering
         [Fact]
         public void UsbLedmPrinterIsDiscoveredKicksAndGoesOffline()
         {
