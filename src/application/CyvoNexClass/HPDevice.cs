@@ -634,7 +634,7 @@ namespace CyvoNex
                 DebugOutput.WriteLine("HPDevice: GetRequest -- Exit after despatching DeviceResponse:{0}", 3, DevResponse != null ? DevResponse.RawResponseCode : "deviceRespose is null");
             }
 
-            if (DevResponse != null && (int)DevResponse.ResponseCode == 904)
+            if (DevResponse != null && DevResponse.ResponseCode == DeviceResponse.ResponseCodeEnum.PROXY_CONN_ERROR)
             {
                 _deviceConnected = false;
                 _transportStruct.Connected = false;
@@ -758,7 +758,7 @@ namespace CyvoNex
                 foreach (ProcessDeviceRequest tempDev in requestObjects)
                 {
                     returnObject.Add(tempDev.DevResponse);
-                    if (tempDev.DevResponse != null && (int)tempDev.DevResponse.ResponseCode == 904)
+                    if (tempDev.DevResponse != null && tempDev.DevResponse.ResponseCode == DeviceResponse.ResponseCodeEnum.PROXY_CONN_ERROR)
                     {
                         deviceDown = true;
                     }
@@ -814,7 +814,7 @@ namespace CyvoNex
                 DebugOutput.WriteLine("HPDevice: PostRequest -- Exit after despatching DeviceResponseCode:{0}", 3, DevResponse != null ? DevResponse.RawResponseCode : "deviceRespose is null");
             }
 
-            if (DevResponse != null && (int)DevResponse.ResponseCode == 904)
+            if (DevResponse != null && DevResponse.ResponseCode == DeviceResponse.ResponseCodeEnum.PROXY_CONN_ERROR)
             {
                 _deviceConnected = false;
                 _transportStruct.Connected = false;
@@ -859,7 +859,7 @@ namespace CyvoNex
                 DebugOutput.WriteLine("HPDevice: PutRequest -- Exit after despatching DeviceResponse:{0}", 3, DevResponse != null ? DevResponse.RawResponseCode : "deviceRespose is null");
             }
 
-            if (DevResponse != null && (int)DevResponse.ResponseCode == 904)
+            if (DevResponse != null && DevResponse.ResponseCode == DeviceResponse.ResponseCodeEnum.PROXY_CONN_ERROR)
             {
                 _deviceConnected = false;
                 _transportStruct.Connected = false;
@@ -903,7 +903,7 @@ namespace CyvoNex
                 DebugOutput.WriteLine("HPDevice: DeleteRequest -- Exit after despatching DeviceResponse:{0}", 3, DevResponse != null ? DevResponse.RawResponseCode : "deviceRespose is null");
             }
 
-            if (DevResponse != null && (int)DevResponse.ResponseCode == 904)
+            if (DevResponse != null && DevResponse.ResponseCode == DeviceResponse.ResponseCodeEnum.PROXY_CONN_ERROR)
             {
                 _deviceConnected = false;
                 _transportStruct.Connected = false;

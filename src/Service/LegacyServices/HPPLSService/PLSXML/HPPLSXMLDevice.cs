@@ -93,7 +93,7 @@ namespace CyvoNex
 
             HPServiceCommunicator.DeviceResponse documentResponse = GetRequest(new HPServiceCommunicator.DeviceRequest("/hp/device/product_information.xml", null, null));
 
-            if ((documentResponse != null) && ((int)documentResponse.ResponseCode != 904) && (documentResponse.ResponseBuffer != null) && (documentResponse.ResponseBuffer.Length > 0))
+            if ((documentResponse != null) && (documentResponse.ResponseCode != HPServiceCommunicator.DeviceResponse.ResponseCodeEnum.PROXY_CONN_ERROR) && (documentResponse.ResponseBuffer != null) && (documentResponse.ResponseBuffer.Length > 0))
             {
                 try
                 {
@@ -178,7 +178,7 @@ namespace CyvoNex
 
             HPServiceCommunicator.DeviceResponse documentResponse = GetRequest(new HPServiceCommunicator.DeviceRequest("/hp/device/product_information.xml", null, null));
 
-            if ((documentResponse != null) && ((int)documentResponse.ResponseCode != 904) && (documentResponse.ResponseBuffer != null) && (documentResponse.ResponseBuffer.Length > 0))
+            if ((documentResponse != null) && (documentResponse.ResponseCode != HPServiceCommunicator.DeviceResponse.ResponseCodeEnum.PROXY_CONN_ERROR) && (documentResponse.ResponseBuffer != null) && (documentResponse.ResponseBuffer.Length > 0))
             {
                 try
                 {
@@ -285,7 +285,7 @@ namespace CyvoNex
         {
             HPServiceCommunicator.DeviceResponse documentResponse = GetRequest(new HPServiceCommunicator.DeviceRequest("/hp/device/product_information.xml", null, null));
 
-            if ((documentResponse != null) && ((int)documentResponse.ResponseCode != 904) && (documentResponse.ResponseBuffer != null) && (documentResponse.ResponseBuffer.Length > 0))
+            if ((documentResponse != null) && (documentResponse.ResponseCode != HPServiceCommunicator.DeviceResponse.ResponseCodeEnum.PROXY_CONN_ERROR) && (documentResponse.ResponseBuffer != null) && (documentResponse.ResponseBuffer.Length > 0))
             {
                 return true;
             }
@@ -306,7 +306,7 @@ namespace CyvoNex
 
             bool fireEvent = false;
 
-            if ((documentResponse != null) && ((int)documentResponse.ResponseCode != 904) && (documentResponse.ResponseBuffer != null) && (documentResponse.ResponseBuffer.Length > 0))
+            if ((documentResponse != null) && (documentResponse.ResponseCode != HPServiceCommunicator.DeviceResponse.ResponseCodeEnum.PROXY_CONN_ERROR) && (documentResponse.ResponseBuffer != null) && (documentResponse.ResponseBuffer.Length > 0))
             {
                 try
                 {
