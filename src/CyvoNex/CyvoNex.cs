@@ -915,8 +915,7 @@ namespace CyvoNex
                                     string rootDir = _productsDirectory + Path.DirectorySeparatorChar + ledmDriverFound.name;
                                     emulationDir = LocateEmulationFiles(rootDir);
                                 }
-
-                                if (legacyDriverFound != null)
+                                else if (legacyDriverFound != null)
                                 {
                                     //Does not import into local scope
                                     string rootDir = _legacyProductsDirectory + Path.DirectorySeparatorChar + legacyDriverFound.name;
@@ -2335,17 +2334,20 @@ namespace CyvoNex
                     try
                     {
                         //For each connected client do our service event kick
-                        foreach (ClientInfo client in SyncdClients.Values)
+                        lock (SyncdClients)
                         {
-                            // We only want to send devices that the client is
-                            // interested in.
-                            if (client.IsRegisteredForConnectionEvents)
+                            foreach (ClientInfo client in SyncdClients.Values)
                             {
-                                ArrayList guidAndStatus = new ArrayList();
-                                guidAndStatus.Add(Guid);
-                                guidAndStatus.Add(connectionState);
+                                // We only want to send devices that the client is
+                                // interested in.
+                                if (client.IsRegisteredForConnectionEvents)
+                                {
+                                    ArrayList guidAndStatus = new ArrayList();
+                                    guidAndStatus.Add(Guid);
+                                    guidAndStatus.Add(connectionState);
 
-                                ThreadPool.QueueUserWorkItem(client.ConnectionChangeKickToClient, guidAndStatus);
+                                    ThreadPool.QueueUserWorkItem(client.ConnectionChangeKickToClient, guidAndStatus);
+                                }
                             }
                         }
                     }
@@ -2602,13 +2604,16 @@ namespace CyvoNex
                                     //Let's determine if there is any other ClientInfo structures requesting events for
                                     //this device.. if so leave it alone
                                     bool someoneStillRegistered = false;
-                                    foreach (ClientInfo ci in SyncdClients.Values)
+                                    lock (SyncdClients)
                                     {
-                                        if (ci.IsDeviceRegisteredForEvents(DeviceGUID))
+                                        foreach (ClientInfo ci in SyncdClients.Values)
                                         {
-                                            //someone else is registered we don't want to unregister yet
-                                            someoneStillRegistered = true;
-                                            break;
+                                            if (ci.IsDeviceRegisteredForEvents(DeviceGUID))
+                                            {
+                                                //someone else is registered we don't want to unregister yet
+                                                someoneStillRegistered = true;
+                                                break;
+                                            }
                                         }
                                     }
 

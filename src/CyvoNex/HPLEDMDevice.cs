@@ -345,6 +345,8 @@ namespace CyvoNex
             // get the list of adapter in the printer
             Com.HP.HPXML.DD.LEDMObjects.IOMgmt.Adapters returnAdapters = ioMgmtConfig.GetAdapters(response.ResponseBuffer);
 
+            _deviceAddressList = null;
+
             for (int i = 0; i < returnAdapters.Adapter.Length; i++)
             {
                 Com.HP.HPXML.DD.LEDMObjects.IOMgmt.Adapter adapter = returnAdapters.Adapter[i];
@@ -793,6 +795,10 @@ namespace CyvoNex
             {
                 GetDiscoveryTree();
             }
+            if (!_discoveryTreeRetrieved)
+            {
+                return DeviceResponse.ResponseCodeEnum.UNDEFINED_RESP_CODE;
+            }
             DeviceResponse eventTableResponse = GetRequest(new DeviceRequest(_discoveryTree.GetTreeUri("hpLedmEventTable"), null, null));
 
             if (eventTableResponse.ResponseCode == DeviceResponse.ResponseCodeEnum.RESP_OK)
@@ -809,9 +815,12 @@ namespace CyvoNex
                         {
                           HPDebug.DebugOutput.WriteLine("HPLEDMDevice: ProcessEventTableAndSendKick - Found Matching device that triggered Kick: " + InternalPrinterStruct.szPrinterName, DebugLevels.LedmDevCommonFiles);
                           
-                          foreach (ClientInfo info in _syncdClients.Values)
+                          lock (_syncdClients)
                           {
-                            ThreadPool.QueueUserWorkItem(new WaitCallback(info.KickNotificationFromService), eventPacketToSend);
+                            foreach (ClientInfo info in _syncdClients.Values)
+                            {
+                              ThreadPool.QueueUserWorkItem(new WaitCallback(info.KickNotificationFromService), eventPacketToSend);
+                            }
                           }
                         }
                     }
@@ -1138,8 +1147,11 @@ namespace CyvoNex
                         System.Threading.Thread.Sleep(2000);
                     } while (true);
 
-                    IUdpListener listener = UdpListener.Instance();
-                    listener.RegisterUdpListener(this);
+                    if (returnValue)
+                    {
+                        IUdpListener listener = UdpListener.Instance();
+                        listener.RegisterUdpListener(this);
+                    }
                 }
             }
             catch (Exception e)
@@ -1531,7 +1543,7 @@ namespace CyvoNex
                                     if ((eProtocol == protocol) && (eUsbInterface.Equals(usbInterface) == true))
                                     {
                                         // save for later when removing subscriptions, we are using the od "URL/ID4" format
-                                        _ledmSubscriptionURL = "http://FF0401/" + _discoveryTree.GetTreeUri("hpLedmSubscriptionList") + "/" + eventSubscription.SubscriptionId;
+                                        _ledmSubscriptionURL = "http://FF0401" + _discoveryTree.GetTreeUri("hpLedmSubscriptionList") + "/" + eventSubscription.SubscriptionId;
                                         return true;
                                     }
                                 }
@@ -1725,7 +1737,7 @@ namespace CyvoNex
             get
             {
                 hpLedmEventCapabilities capabilities = EventCapabilities;
-                return capabilities.IsEventSubscribeListSupported;
+                return capabilities != null && capabilities.IsEventSubscribeListSupported;
             }
         }
 

@@ -18,6 +18,7 @@ namespace CyvoNex
 
 		#region Data Members
 		private static UdpListener _instance; 
+		private static object _instanceLock = new object();
 		private Thread _udpListeningThread;
 		private UdpClient _udpListener;
 		private ArrayList _deviceList;
@@ -37,9 +38,12 @@ namespace CyvoNex
 		#region Factory method
 		public static IUdpListener Instance()
 		{
-			if(_instance == null)
+			lock(_instanceLock)
 			{
-				_instance = new UdpListener();
+				if(_instance == null)
+				{
+					_instance = new UdpListener();
+				}
 			}
 			return _instance;
 		}
@@ -54,6 +58,7 @@ namespace CyvoNex
 				if(_udpListeningThread == null || !_udpListeningThread.IsAlive)
 				{
 					_udpListeningThread = new Thread(new ThreadStart(DoUdpPortListening));
+					_udpListeningThread.IsBackground = true;
 					_udpListeningThread.Start();
 				}
 
@@ -102,6 +107,7 @@ namespace CyvoNex
 			catch(SocketException se)
 			{
 				DebugOutput.WriteLine("UdpListener: DoUdpPortListening - Exception : " + se.Message, 3);
+				_isListening = false;
 			}
 			catch(ThreadAbortException tae)
 			{
