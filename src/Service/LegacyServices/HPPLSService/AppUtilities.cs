@@ -17,6 +17,7 @@ namespace CyvoNex
     class AppUtilities
     {
         public static DateTime savedDate = DateTime.Now;
+        private static Mutex _memoryMutex = new Mutex();
 
         
         [DllImport("kernel32.dll")]
@@ -211,7 +212,7 @@ namespace CyvoNex
                     SetPersistedValue(portName, persistedTable);
                 }
             }// if ((persistedTable != null) && (persistedTable.Adapter.Count > 0))
-            else if(persistedTable == null)
+            else if((persistedTable == null) || (persistedTable.Adapter.Count == 0))
             {
                 Adapters serializableObject = new Adapters();
                 Adapter adapter = new Adapter();
@@ -294,7 +295,7 @@ namespace CyvoNex
         /// </summary>
         public static void RefreshMemory()
         {
-            Mutex memoryMutex = new Mutex();
+            Mutex memoryMutex = _memoryMutex;
             bool releaseMemory = false;
 
             HPDebug.DebugOutput.WriteLine("AppUtilities:RefreshMemory Called.", 3);
@@ -338,12 +339,14 @@ namespace CyvoNex
                         HPDebug.DebugOutput.WriteLine("AppUtilities.RefreshMemory(): {0}", 3, e.Message);
                     }
                 }
-
-                memoryMutex.ReleaseMutex();
             }
             catch(Exception e) 
             {
                 HPDebug.DebugOutput.WriteLine("AppUtilities:RefreshMemory: " + e.Message,3);    
+            }
+            finally
+            {
+                memoryMutex.ReleaseMutex();
             }
         }
     }
