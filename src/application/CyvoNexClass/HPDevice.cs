@@ -274,9 +274,10 @@ namespace CyvoNex
 
         protected void FireConnectionChangeEvent(string Guid, ServiceCommunicator.ConnectionState connectionState)
         {
-            if ((this.ConnectionChange != null) && (this.ConnectionChange.GetInvocationList().Length > 0))
+            DeviceConnectionChange connectionChange = this.ConnectionChange;
+            if ((connectionChange != null) && (connectionChange.GetInvocationList().Length > 0))
             {
-                this.ConnectionChange(Guid, connectionState);
+                connectionChange(Guid, connectionState);
             }
         }
 
@@ -628,6 +629,7 @@ namespace CyvoNex
                 ProcessDeviceRequest dev = new ProcessDeviceRequest(Request, myResetEvents[0], this, Request.TimeOut, HttpRequestType.HttpGetRequest);
                 System.Threading.ThreadPool.QueueUserWorkItem(new WaitCallback(dev.ThreadPoolCallback), MutexPerDeviceList);
                 WaitHandle.WaitAny(myResetEvents);
+                myResetEvents[0].Close();
 
                 DevResponse = dev.DevResponse;
 
@@ -657,7 +659,7 @@ namespace CyvoNex
                     {
                         this._port = "443";
                     }
-                    HttpRequest redirectedRequest = new HttpRequest(request.RequestUri);
+                    HttpRequest redirectedRequest = new HttpRequest(newLocation);
                     newRequest = new DeviceRequest(redirectedRequest.Url, request.Body, null);
                     returnValue = true;
                     DebugOutput.WriteLine("HPDevice: HandleRedirect - Redirected to {0}", 5, newLocation);
@@ -754,6 +756,10 @@ namespace CyvoNex
                     System.Threading.ThreadPool.QueueUserWorkItem(new WaitCallback(dev.ThreadPoolCallback), MutexPerDeviceList);
                 }
                 WaitHandle.WaitAll(myResetEvents);
+                foreach (ManualResetEvent resetEvent in myResetEvents)
+                {
+                    resetEvent.Close();
+                }
 
                 foreach (ProcessDeviceRequest tempDev in requestObjects)
                 {
@@ -808,6 +814,7 @@ namespace CyvoNex
                 ProcessDeviceRequest dev = new ProcessDeviceRequest(Request, myResetEvents[0], this, Request.TimeOut, HttpRequestType.HttpPostRequest);
                 System.Threading.ThreadPool.QueueUserWorkItem(new WaitCallback(dev.ThreadPoolCallback), MutexPerDeviceList);
                 WaitHandle.WaitAny(myResetEvents);
+                myResetEvents[0].Close();
 
                 DevResponse = dev.DevResponse;
 
@@ -853,6 +860,7 @@ namespace CyvoNex
                 ProcessDeviceRequest dev = new ProcessDeviceRequest(Request, myResetEvents[0], this, Request.TimeOut, HttpRequestType.HttpPutRequest);
                 System.Threading.ThreadPool.QueueUserWorkItem(new WaitCallback(dev.ThreadPoolCallback), MutexPerDeviceList);
                 WaitHandle.WaitAny(myResetEvents);
+                myResetEvents[0].Close();
 
                 DevResponse = dev.DevResponse;
 
@@ -897,6 +905,7 @@ namespace CyvoNex
                 ProcessDeviceRequest dev = new ProcessDeviceRequest(Request, myResetEvents[0], this, Request.TimeOut, HttpRequestType.HttpDeleteRequest);
                 System.Threading.ThreadPool.QueueUserWorkItem(new WaitCallback(dev.ThreadPoolCallback), MutexPerDeviceList);
                 WaitHandle.WaitAny(myResetEvents);
+                myResetEvents[0].Close();
 
                 DevResponse = dev.DevResponse;
 
@@ -1115,8 +1124,8 @@ namespace CyvoNex
             {
                 DebugOutput.WriteLine("HPDevice: GetConnectionStream -- Starts to get ConnectionStream!", 3);
                 connectionStream = GetTreeDataBegin(timeOut);
-                returnValue = true;
                 DebugOutput.WriteLine("HPDevice: GetConnectionStream -- Gets ConnectionStream successfully - Stream :{0}", 3, connectionStream.GetType());
+                returnValue = true;
             }
             catch (Exception e)
             {
